@@ -35,7 +35,7 @@ public partial class App : Avalonia.Application
         else
         {
             Trace.WriteLine("Main window construction failed: " + startupFailure!.ToString());
-            ErrorReporting.Capture(startupFailure, "startup");
+            Telemetry.CaptureFatal(startupFailure);
             string path = Path.Combine(FileLocations.ExeDir, "MainWindow_Log.txt");
             // A failed log write is ignored, but the error window still gets this path, which may
             // name a file never written.

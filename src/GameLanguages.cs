@@ -7,7 +7,7 @@ internal static class GameLanguages
     /// ModUrl is null for a stock language. A community entry may reuse another entry's Code; the
     /// Brazilian build shares "INT" with English and sets ReplacesEnglish.
     /// </summary>
-    internal sealed record Item(string Code, string Name, string? ModUrl, bool ReplacesEnglish = false);
+    internal sealed record Item(string Code, string Name, string? ModUrl = null, bool ReplacesEnglish = false);
 
     /// <summary>The known set; a community build may share its code with another entry.</summary>
     internal static readonly Item[] Known =

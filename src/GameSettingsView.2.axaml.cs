@@ -23,7 +23,7 @@ namespace BriroVex;
 public partial class GameSettingsView : UserControl
 {
     /// <summary>Common display resolutions.</summary>
-    private static readonly (int Width, int Height)[] CommonResolutions =
+    private static readonly (int W, int H)[] CommonResolutions =
     [
         (1280, 720), (1280, 800), (1366, 768), (1600, 900), (1680, 1050),
         (1920, 1080), (1920, 1200), (2560, 1080), (2560, 1440), (2560, 1600),

@@ -48,7 +48,7 @@ public partial class GameSettingsView : UserControl
       foreach (var control in tracked) marks.Add(control);
       // The slider's grandparent Grid must contain a TextBlock, or First throws.
       marks.Add(FovAutoCheck, (FovSlider.Parent!.Parent as Grid)?.Children.OfType<TextBlock>().First());
-      foreach (var effect in Effects()) marks.Add(effect.check);
+      foreach (var effect in Effects()) marks.Add(effect.Box);
       if (launcherSettings != null)
       {
          marks.Add(launcherSettings.GameLanguage);

@@ -12,7 +12,7 @@ public partial class GameSettingsView : UserControl
     /// Runs on the UI thread. The button stays disabled until the finally block, so a second apply
     /// cannot start while one is still running.
     /// </summary>
-    private async void OnApply(object? sender, RoutedEventArgs e)
+    private async void Apply_Click(object? sender, RoutedEventArgs e)
     {
         ApplyButton.IsEnabled = false;
         StatusText.Classes.Remove("error");
@@ -40,7 +40,7 @@ public partial class GameSettingsView : UserControl
         }
     }
 
-    private async void OnDxvkChanged(object? sender, RoutedEventArgs e)
+    private async void Dxvk_Click(object? sender, RoutedEventArgs e)
     {
         // A null checked state counts as off.
         bool on = DxvkCheck.IsChecked.GetValueOrDefault();
@@ -85,7 +85,7 @@ public partial class GameSettingsView : UserControl
         }
     }
 
-    private async void OnHudChanged(object? sender, RoutedEventArgs e)
+    private async void Hud_Click(object? sender, RoutedEventArgs e)
     {
         bool on = HudCheck.IsChecked.GetValueOrDefault();
         string directory = gameDir;
@@ -110,7 +110,7 @@ public partial class GameSettingsView : UserControl
         }
     }
 
-    private async void OnResetDefaults(object? sender, RoutedEventArgs e)
+    private async void Reset_Click(object? sender, RoutedEventArgs e)
     {
         if (TopLevel.GetTopLevel(this) is not MainWindow window) return;
         bool confirmed = await window.ConfirmAsync(

@@ -27,7 +27,7 @@ internal static class MultipatchInstaller
     /// Every temporary file is the target path plus this tag and a GUID, so Restore can find
     /// leftovers in each patched folder with one wildcard.
     /// </summary>
-    private const string TempTag = ".jacinto-tmp-";
+    internal const string TempTag = ".jacinto-tmp-";
     /// <summary>
     /// int.MaxValue bytes is 2,147,483,647, just under 2 GiB, which the free-space message rounds
     /// to 2 GB.
@@ -55,8 +55,8 @@ internal static class MultipatchInstaller
     /// </summary>
     private static string Marker(string game) => Path.Combine(game, ".jacinto-runtime.json");
 
-    private static string LayoutDir(string game) => Path.Combine(game, "BriroVex");
-    private static string IdentityPath(string game) => Path.Combine(LayoutDir(game), "State", "distribution-install.json");
+    internal static string LayoutDir(string game) => Path.Combine(game, "BriroVex");
+    internal static string IdentityPath(string game) => Path.Combine(LayoutDir(game), "State", "distribution-install.json");
     private static string OriginalsDir(string game) => Path.Combine(game, "tools", "jacinto-originals");
     private static string InstalledPatchset(string game) => Path.Combine(LayoutDir(game), PatchsetName);
 
@@ -192,7 +192,7 @@ internal static class MultipatchInstaller
         }
     }
 
-    private static void ReplaceFile(string temporary, string target)
+    internal static void ReplaceFile(string temporary, string target)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
         // Clears ReadOnly on an existing target so the overwriting move below is not refused.

@@ -20,6 +20,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Sentry;
 using Sentry.Protocol;
+using OperatingSystem = System.OperatingSystem;
 
 namespace BriroVex;
 
