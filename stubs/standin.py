@@ -89,13 +89,13 @@ def script(patched):
     return bytes(data)
 
 
-def package(name, guid_seed, size=8192):
+def package(name, guid_seed, size=8192, body=None):
     """An Unreal package with the header InputProfile reads the GUID from."""
     folder = b"None\0"
     header = bytes.fromhex("C1832A9E") + (864).to_bytes(4, "little") + (4096).to_bytes(4, "little")
     header += len(folder).to_bytes(4, "little") + folder + bytes(4 + 28 + 16)
     header += hashlib.md5(guid_seed.encode()).digest()
-    return header + noise(name, size - len(header))
+    return header + noise(body or name, size - len(header))
 
 
 TEXTURE_GROUPS = ["World", "WorldNormalMap", "WorldSpecular", "Character", "CharacterNormalMap", "CharacterSpecular",
@@ -149,7 +149,7 @@ def game_input(patched):
 def common(root, patched):
     write(root, "Binaries/Win64/GearGame.exe", executable(patched), stat.S_IXUSR | stat.S_IXGRP | stat.S_IXOTH)
     write(root, "GearGame/Script/GearGame.u", script(patched))
-    write(root, "GearGame/Content/Interface/Warfare_HUD.upk", package("Warfare_HUD", "hud-patched" if patched else "hud-stock"))
+    write(root, "GearGame/Content/Interface/Warfare_HUD.upk", package("Warfare_HUD", "hud-patched" if patched else "hud-stock", body="keyboard icons" if patched else None))
     write(root, "GearGame/Content/Interface/WarfareFonts.upk", package("WarfareFonts", "fonts-stock"))
     write(root, "GearGame/Config/GearEngine.ini", engine(patched))
     write(root, "GearGame/Config/DefaultEngine.ini",
