@@ -55,7 +55,7 @@ public partial class MainWindow
     }
 
     /// <summary>Closes the window even when the tray setting would keep it running.</summary>
-    private void CloseForGood()
+    internal void CloseForGood()
     {
         exiting = true;
         Close();
@@ -144,7 +144,7 @@ public partial class MainWindow
     /// On activation: a settings file changed outside is read again, with the theme, language and
     /// launcher settings following it, and the game's settings and controls pick up their files.
     /// </summary>
-    private void PickUpOutsideChanges()
+    internal void PickUpOutsideChanges()
     {
         try
         {

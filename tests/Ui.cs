@@ -22,6 +22,13 @@ internal static class Ui
         return window;
     }
 
+    /// <summary>The launcher's own settings, inside the General page.</summary>
+    internal static SettingsView General(MainWindow window)
+    {
+        window.ShowPage("general");
+        return Find<SettingsView>((Control)window.PageHost.Content!);
+    }
+
     internal static T Named<T>(Control root, string name) where T : Control =>
         root.FindControl<T>(name) ?? throw new InvalidOperationException(name + " was not found.");
 
@@ -33,7 +40,12 @@ internal static class Ui
     internal static Button Button(ILogical root, string text) =>
         Find<Button>(root, b => b.Content as string == text || b.Content as string == L.T(text));
 
-    internal static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+    /// <summary>Clicks a button once its window has laid it out, so it knows its window.</summary>
+    internal static void Click(Button button)
+    {
+        button.GetLogicalAncestors().OfType<Window>().FirstOrDefault()?.UpdateLayout();
+        button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+    }
 
     /// <summary>Ticks or clears a box and clicks it, as the pointer does.</summary>
     internal static void Tick(ToggleButton box, bool on)
