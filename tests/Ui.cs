@@ -15,6 +15,8 @@ internal static class Ui
         Standin.Settings(config =>
         {
             config.InstallDirOverride = game;
+            // A Wine prefix of its own, which no earlier launch has set up.
+            config.WinePrefix = Path.Combine(Standin.Root, "prefix-" + Guid.NewGuid().ToString("N")[..8]);
             change?.Invoke(config);
         });
         var window = new MainWindow(Path.Combine(Standin.Root, "Warnings_Disable.ini"));
