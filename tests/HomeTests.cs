@@ -70,6 +70,26 @@ public class HomeTests
     }
 
     [AvaloniaFact]
+    public async Task DiscordShowsTheRunningGame()
+    {
+        string record = Path.Combine(Standin.Root, "discord-" + Guid.NewGuid().ToString("N")[..8] + ".jsonl");
+        using var discord = Process.Start("python3", [Path.Combine(Standin.Repo, "stubs", "discord.py"), "--record", record])!;
+        try
+        {
+            await Ui.Until(() => File.Exists(Path.Combine(Standin.Root, "run", "discord-ipc-0")));
+            var window = Ui.Window(Standin.InstalledGame());
+            Ui.Click(window.PlayOfflineButton);
+            await WaitForTheGame(window);
+
+            await Ui.Until(() => File.Exists(record) && File.ReadAllText(record).Contains("SET_ACTIVITY"));
+            Assert.Contains("\"client_id\"", File.ReadAllText(record));
+            Assert.Contains("Discord presence: set to", File.ReadAllText(LauncherDiagnostics.LatestLog()!));
+            window.Close();
+        }
+        finally { discord.Kill(); }
+    }
+
+    [AvaloniaFact]
     public async Task AGameCrashIsReportedOnHomeAfterTheGameExits()
     {
         var window = Ui.Window(Standin.InstalledGame());
