@@ -22,6 +22,10 @@ internal static class Standin
     internal static void Initialize()
     {
         Directory.CreateDirectory(Root);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(Root, true); } catch (IOException) { }
+        };
         var values = new Dictionary<string, string?>
         {
             ["HOME"] = Path.Combine(Root, "home"),
