@@ -92,6 +92,9 @@ internal static class Standin
         return config;
     }
 
+    /// <summary>What the xdg-open stand-in was asked to open so far.</summary>
+    internal static string Opened => File.Exists(Path.Combine(Root, "xdg-open.log")) ? File.ReadAllText(Path.Combine(Root, "xdg-open.log")) : "";
+
     internal static string Hash(string path) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)));
 
     /// <summary>Runs the program's own entry point, as a command line does, with its console output.</summary>

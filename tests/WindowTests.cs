@@ -147,7 +147,7 @@ public class WindowTests
         Ui.Click(Ui.Button(page, "Open log folder"));
 
         Assert.True(Ui.Shows(page, marker));
-        await Ui.Until(() => File.ReadAllText(Path.Combine(Standin.Root, "xdg-open.log")).EndsWith(LauncherDiagnostics.DirectoryPath + "\n"));
+        await Ui.Until(() => Standin.Opened.EndsWith(LauncherDiagnostics.DirectoryPath + "\n"));
         window.Close();
     }
 
@@ -162,7 +162,7 @@ public class WindowTests
         Ui.Click(Ui.Button(window, "Open"));
 
         Assert.True(Ui.Shows(window, log));
-        await Ui.Until(() => File.ReadAllText(Path.Combine(Standin.Root, "xdg-open.log")).EndsWith(log + "\n"));
+        await Ui.Until(() => Standin.Opened.EndsWith(log + "\n"));
         window.Close();
     }
 
