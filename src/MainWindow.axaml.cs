@@ -267,12 +267,10 @@ public partial class MainWindow : Window
         }
         var close = new Button { Content = L.T("Close"), HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
         close.Click += (_, _) => ShowOverlay(null);
-        var body = new DockPanel();
+        var heading = InfoUi.Heading("INSTALLATION AUDIT");
         DockPanel.SetDock(close, Dock.Bottom);
-        body.Children.Add(close);
-        body.Children.Add(InfoUi.Heading("INSTALLATION AUDIT"));
-        DockPanel.SetDock(body.Children[1], Dock.Top);
-        body.Children.Add(new ScrollViewer { Content = list, MaxHeight = 440 });
+        DockPanel.SetDock(heading, Dock.Top);
+        var body = new DockPanel { Children = { close, heading, new ScrollViewer { Content = list, MaxHeight = 440 } } };
         ShowOverlay(body);
     }
 }
