@@ -1,12 +1,13 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.LogicalTree;
 
 namespace BriroVex;
 
 /// <summary>
 /// Tracks the value of each added control against a captured baseline. A control whose value
-/// differs gets the "changed" class on its label, or on itself when it has none.
+/// differs gets the "changed" class on its label, or on itself when it has none and sits in no row.
 /// </summary>
 internal sealed class ChangeMarks
 {
@@ -31,7 +32,7 @@ internal sealed class ChangeMarks
             TextBox text => ([TextBox.TextProperty], () => text.Text),
             _ => throw new ArgumentException("Unsupported control: " + control.GetType().Name),
         };
-        tracked.Add((watch.Read, label ?? control));
+        tracked.Add((watch.Read, label ?? RowLabel(control) ?? control));
         baseline.Add(watch.Read());
         control.PropertyChanged += (_, change) =>
         {
@@ -59,8 +60,17 @@ internal sealed class ChangeMarks
     private void Update()
     {
         if (batching > 0) return;
-        for (int index = 0; index < tracked.Count; index++)
-            tracked[index].Mark.Classes.Set("changed", !Equals(tracked[index].Read(), baseline[index]));
+        // Controls can share a label, which stays marked while any of them differs.
+        var changed = tracked.Where((item, index) => !Equals(item.Read(), baseline[index])).Select(item => item.Mark).ToHashSet();
+        foreach (var item in tracked) item.Mark.Classes.Set("changed", changed.Contains(item.Mark));
         Changed?.Invoke();
     }
+
+    /// <summary>
+    /// The label of the row (a Grid with the "row" class, its label first) that holds the control,
+    /// directly or inside a panel in it.
+    /// </summary>
+    private static TextBlock? RowLabel(Control control) =>
+        control.GetLogicalAncestors().OfType<Grid>().FirstOrDefault(grid => grid.Classes.Contains("row"))
+            ?.Children.FirstOrDefault() as TextBlock;
 }

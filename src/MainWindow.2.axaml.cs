@@ -197,7 +197,7 @@ public partial class MainWindow
         {
             // Steam counts as ready without its client running; the launch itself checks that.
             try { MultipatchBridge.ValidateLaunch(game!, mode, requireSteamClient: false); return true; }
-            catch (Exception) { return false; }
+            catch (Exception reason) { LauncherDiagnostics.Info($"{mode} unavailable: {reason.Message}"); return false; }
         }
         var status = MultipatchBridge.BuildModeStatus(game is not null && Ready("Offline"), game is not null && Ready("Steam"));
 
@@ -209,8 +209,11 @@ public partial class MainWindow
         var scrim = InfoUi.Accented(words, "HomeScrimBrush");
         scrim.Padding = new Thickness(32, 20);
         var banner = new Panel { Height = 210, ClipToBounds = true };
-        banner.Children.Add(new Image { Source = InfoUi.Asset("bg.jpg"), Stretch = Stretch.UniformToFill });
+        var picture = new Image { Source = InfoUi.Asset("bg.jpg"), Stretch = Stretch.UniformToFill };
+        banner.Children.Add(picture);
+        banner.Children.Add(InfoUi.Accented(new Panel(), "HomeFadeBrush"));
         banner.Children.Add(scrim);
+        Motion.Settle(picture);
 
         var cards = new StackPanel { Margin = new Thickness(32, 22, 32, 28) };
         if (crash is { } report)
