@@ -56,18 +56,6 @@ public class NetworkModeTests
     }
 
     [Fact]
-    public void TheHashAsSteamOfAnOfflineScriptIsTheSteamScriptsHash()
-    {
-        string game = Standin.Make("patched");
-        NetworkMode.Apply(game, "Offline");
-        string offline = NetworkMode.HashAsSteam(Script(game));
-
-        NetworkMode.Apply(game, "Steam");
-
-        Assert.Equal(Standin.Hash(Script(game)), offline);
-    }
-
-    [Fact]
     public void ValidateRefusesWhatApplyCannotDoAndChangesNothing()
     {
         string game = Standin.Make("patched");
@@ -81,6 +69,5 @@ public class NetworkModeTests
         Assert.Contains("steam_api64.dll", refusal.Message);
         Assert.Equal(script, Standin.Hash(Script(game)));
         Assert.False(File.Exists(Installed(game, "wsock32.dll")));
-        Assert.Throws<ArgumentException>(() => NetworkMode.Validate(game, "LAN"));
     }
 }

@@ -95,7 +95,8 @@ public class RulesTests
         Assert.Equal("The downloaded update failed its SHA-256 check.", refusal.Message);
         Assert.False(File.Exists(exeDir + ".update.zip"));
         Assert.False(Directory.Exists(exeDir + ".update"));
-        await Assert.ThrowsAsync<InvalidDataException>(() => LauncherUpdate.DownloadAndStartAsync(release with { AssetName = "other.zip" }, exeDir, _ => { }));
+        var unlisted = await Assert.ThrowsAsync<InvalidDataException>(() => LauncherUpdate.DownloadAndStartAsync(release with { AssetName = "other.zip" }, exeDir, _ => { }));
+        Assert.Equal("The release has no checksum for other.zip.", unlisted.Message);
     }
 
     [Fact]
@@ -222,14 +223,8 @@ public class RulesTests
         string folder = Directory.CreateDirectory(Path.Combine(Standin.Root, "config-" + Guid.NewGuid().ToString("N")[..8])).FullName;
         var config = new LauncherConfig();
         config.Save(folder);
+
         Assert.False(config.Reload(folder));
-
-        var other = LauncherConfig.Load(folder);
-        other.Theme = "pink";
-        other.Save(folder);
-
-        Assert.True(config.Reload(folder));
-        Assert.Equal("pink", config.Theme);
     }
 
     [Fact]

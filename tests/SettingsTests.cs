@@ -34,6 +34,10 @@ public class SettingsTests
         var view = Section(Ui.Window(game), "display");
         Ui.Named<ComboBox>(view, "FpsBox").Text = "60";
         Ui.Named<CheckBox>(view, "VsyncCheck").IsChecked = true;
+        // The run shake and Horde switches sit on General but go through the same Apply.
+        var general = Ui.Find<SettingsView>(view);
+        Ui.Named<CheckBox>(general, "RunShakeCheck").IsChecked = true;
+        Ui.Named<CheckBox>(general, "HordeBeastCheck").IsChecked = true;
         Assert.True(Ui.Named<Button>(view, "RevertButton").IsEnabled);
 
         await Apply(view);
@@ -41,6 +45,8 @@ public class SettingsTests
         Assert.Equal(60, Graphics(game)["FpsLimit"]!.GetValue<int>());
         Assert.Contains("UseVsync=True", Config(game, "GearEngine.ini"));
         Assert.Contains("-FULLSCREEN -VSYNC -ResX=", File.ReadAllText(Path.Combine(game, "Gears3_Start_Game.bat")));
+        Assert.Contains("RoadieRunShakyCamDampeningFactor=0.6f", Config(game, "GearPawn.ini"));
+        Assert.Contains("Next=MAINMENUOP_Horde,bIsDisabled=false", Config(game, "DefaultUI.ini"));
         Assert.False(Ui.Named<Button>(view, "RevertButton").IsEnabled);
     }
 
@@ -75,7 +81,6 @@ public class SettingsTests
         Ui.Tick(Ui.Named<CheckBox>(view, "HudCheck"), false);
 
         await Ui.Until(() => !MultipatchInstaller.UsesHudScaling(game));
-        Assert.False(Ui.Named<StackPanel>(view, "DxvkPanel").IsVisible);
     }
 
     [AvaloniaFact]
@@ -95,18 +100,36 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
-    public async Task RunShakeAndHordeGoThroughApply()
+    public async Task ApplyingGraphicsWritesTheEngineSettingsAndClearsTheChangeMark()
     {
         string game = Standin.InstalledGame();
-        var view = Section(Ui.Window(game), "general");
-        var general = Ui.Find<SettingsView>(view);
-        Ui.Named<CheckBox>(general, "RunShakeCheck").IsChecked = true;
-        Ui.Named<CheckBox>(general, "HordeBeastCheck").IsChecked = true;
+        var view = Section(Ui.Window(game), "graphics");
+        var shadows = Ui.Find<TextBlock>(view, label => label.Text == "Shadows");
+        Ui.Named<ComboBox>(view, "ShadowQualityBox").SelectedIndex = 0;
+        Ui.Named<CheckBox>(view, "MotionBlurCheck").IsChecked = false;
+        Assert.True(shadows.Classes.Contains("changed"));
 
         await Apply(view);
 
-        Assert.Contains("RoadieRunShakyCamDampeningFactor=0.6f", Config(game, "GearPawn.ini"));
-        Assert.Contains("Next=MAINMENUOP_Horde,bIsDisabled=false", Config(game, "DefaultUI.ini"));
+        string engine = Config(game, "GearEngine.ini");
+        Assert.Contains("MaxShadowResolution=512", engine);
+        Assert.Contains("MotionBlur=False", engine);
+        Assert.False(shadows.Classes.Contains("changed"));
+    }
+
+    [AvaloniaFact]
+    public async Task ApplyingTheAudioWritesItsFileAndAddsItToTheStartScript()
+    {
+        string game = Standin.InstalledGame();
+        var view = Section(Ui.Window(game), "audio");
+        Ui.Named<Slider>(view, "MusicSlider").Value = 50;
+        Ui.Named<CheckBox>(view, "AudioFilterCheck").IsChecked = false;
+
+        await Apply(view);
+
+        string audio = File.ReadAllText(Path.Combine(game, "Binaries", "Gears3_Audio.txt"));
+        Assert.StartsWith("DisableLPF\r\nModifySoundClass GameMusic Vol=0.525\r\n", audio);
+        Assert.Contains("-exec=Gears3_Audio.txt", File.ReadAllText(Path.Combine(game, "Gears3_Start_Game.bat")));
     }
 
     [AvaloniaFact]

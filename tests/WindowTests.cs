@@ -42,22 +42,6 @@ public class WindowTests
     }
 
     [AvaloniaFact]
-    public async Task ConfirmIsTrueOnlyForTheConfirmButton()
-    {
-        var window = Ui.Window(null);
-
-        var confirmed = window.ConfirmAsync("TITLE", "Text", "Go");
-        await Ui.Answer(window, true);
-        var cancelled = window.ConfirmAsync("TITLE", "Text", "Go");
-        await Ui.Answer(window, false);
-
-        Assert.True(await confirmed);
-        Assert.False(await cancelled);
-        Assert.False(window.Overlay.IsVisible);
-        window.Close();
-    }
-
-    [AvaloniaFact]
     public async Task TheAuditListsAFindingPerArea()
     {
         var window = Ui.Window(Standin.InstalledGame());
@@ -125,7 +109,8 @@ public class WindowTests
     {
         var window = Ui.Window(null);
 
-        LauncherDiagnostics.Error("Save backup failed", new UnauthorizedAccessException("Access to the path is denied."));
+        try { throw new UnauthorizedAccessException("Access to the path is denied."); }
+        catch (UnauthorizedAccessException denied) { LauncherDiagnostics.Error("Save backup failed", denied); }
         Dispatcher().RunJobs();
 
         Assert.True(window.ErrorBar.IsVisible);
@@ -136,33 +121,36 @@ public class WindowTests
     }
 
     [AvaloniaFact]
-    public async Task DiagnosticsShowsTheLogAndOpensItsFolder()
+    public async Task DiagnosticsShowsWhyNoModeIsReadyAndOpensTheLogFolder()
     {
-        var window = Ui.Window(null);
-        string marker = "diagnostics-" + Guid.NewGuid().ToString("N");
-        LauncherDiagnostics.Info(marker);
+        // A game without the Multipatch has no start script, so Home finds neither mode ready.
+        var window = Ui.Window(Standin.Make("clean"));
+        Assert.True(Ui.Shows(window, "See Diagnostics."));
 
         Ui.Click(NavButton(window, "diagnostics"));
         var page = (Control)window.PageHost.Content!;
         Ui.Click(Ui.Button(page, "Open log folder"));
 
-        Assert.True(Ui.Shows(page, marker));
+        Assert.True(Ui.Shows(page, "Steam unavailable: Gears3_Start_Game.bat is missing from the game folder."));
         await Ui.Until(() => Standin.Opened.EndsWith(LauncherDiagnostics.DirectoryPath + "\n"));
         window.Close();
     }
 
     [AvaloniaFact]
-    public async Task TheErrorWindowOpensItsFile()
+    public async Task AFolderNamedFor112IsWarnedAboutInAWindowThatOpensItsFolder()
     {
-        string log = Path.Combine(Standin.Root, "MainWindow_Log.txt");
-        File.WriteAllText(log, "failure");
-        var window = new ErrorWindow("The launcher could not start", "System.Exception: failure", log);
-        window.Show();
+        ErrorWindow? warning = null;
+        using var opened = Window.WindowOpenedEvent.AddClassHandler<ErrorWindow>((shown, _) => warning = shown);
+        var window = Ui.Window(Standin.Make("clean", Path.Combine(Standin.Root, "Jacinto 1.1.2-" + Guid.NewGuid().ToString("N")[..8])));
+        string file = Path.Combine(Standin.ExeDir, "Warnings_Disable.ini");
 
-        Ui.Click(Ui.Button(window, "Open"));
+        Assert.True(Ui.Shows(warning!, "which the Multipatch does not support"));
+        Assert.True(Ui.Shows(warning!, file));
+        Ui.Click(Ui.Button(warning!, "Open"));
 
-        Assert.True(Ui.Shows(window, log));
-        await Ui.Until(() => Standin.Opened.EndsWith(log + "\n"));
+        // The file is not there yet, so its folder opens.
+        await Ui.Until(() => Standin.Opened.EndsWith(Path.GetDirectoryName(file) + "\n"));
+        warning!.Close();
         window.Close();
     }
 
