@@ -114,10 +114,12 @@ public partial class ControlsView : UserControl
         {
             LauncherDiagnostics.Error("Input choice failed", error);
             // The handler is detached while the box is reset to the stored choice, so the reset
-            // does not fire another SetInput.
+            // does not fire another SetInput. A stored choice that cannot be read either leaves the
+            // box as it is; the failure is still shown below.
             InputBox.SelectionChanged -= Input_Changed;
-            InputBox.SelectedIndex = MultipatchInstaller.UsesGamepad(directory) ? 1 : 0;
-            InputBox.SelectionChanged += Input_Changed;
+            try { InputBox.SelectedIndex = MultipatchInstaller.UsesGamepad(directory) ? 1 : 0; }
+            catch (Exception) { }
+            finally { InputBox.SelectionChanged += Input_Changed; }
             Fail(error is InvalidOperationException ? L.T(error.Message) : L.T("An error occurred. See Diagnostics."));
         }
         InputBox.IsEnabled = true;
@@ -142,8 +144,8 @@ public partial class ControlsView : UserControl
                 // Detached for the same reason, so syncing the box to disk does not write the
                 // choice back.
                 InputBox.SelectionChanged -= Input_Changed;
-                InputBox.SelectedIndex = MultipatchInstaller.UsesGamepad(gameDir) ? 1 : 0;
-                InputBox.SelectionChanged += Input_Changed;
+                try { InputBox.SelectedIndex = MultipatchInstaller.UsesGamepad(gameDir) ? 1 : 0; }
+                finally { InputBox.SelectionChanged += Input_Changed; }
                 ShowInputNote();
             }
             // When Multipatch still holds what was loaded, the rows are left alone so pending

@@ -20,12 +20,14 @@ internal static class DiscordPresence
     /// </summary>
     internal static void Start(int gameProcess)
     {
+        stopped = false;
         // Runs in the background so the game starts without waiting on Discord.
         _ = Task.Run(async () =>
         {
+            Stream? stream = null;
             try
             {
-                Stream stream = await ConnectAsync();
+                stream = await ConnectAsync();
                 if (stream == null)
                 {
                     LauncherDiagnostics.Info("Discord presence: Discord is not running.");
@@ -55,12 +57,14 @@ internal static class DiscordPresence
                     ? reply
                     : "set to Gears of War 3."));
                 // Stored only after the activity was sent, so Stop closes only a connection that
-                // got this far.
+                // got this far. A Stop that came earlier found nothing to close, so it runs again.
                 connection = stream;
+                if (stopped) Stop();
             }
             catch (Exception ex) when (ex is IOException or TimeoutException or
                 SocketException or UnauthorizedAccessException or OperationCanceledException)
             {
+                stream?.Dispose();
                 LauncherDiagnostics.Info("Discord presence skipped: " + ex.Message);
             }
         });
@@ -72,6 +76,7 @@ internal static class DiscordPresence
     internal static void Stop()
     {
         // Cleared before disposing, so a second Stop finds null and does nothing.
+        stopped = true;
         Stream open = connection;
         connection = null;
         try
@@ -85,6 +90,7 @@ internal static class DiscordPresence
     }
 
     private static Stream connection;
+    private static volatile bool stopped;
 
     /// <summary>
     ///     Tries Discord's ten local connection endpoints in turn.

@@ -184,7 +184,7 @@ public partial class GameSettingsView : UserControl
       largestResolution = primary.Count > 0 ? Mode(primary.MaxBy(m => (long)m.W * m.H)) : nativeResolution;
       var ceiling = largestResolution?.Split('x') is [string w, string h] ? (int.Parse(w, CultureInfo.InvariantCulture), int.Parse(h, CultureInfo.InvariantCulture)) : native;
       var options = CommonResolutions
-         .Where(r => !primary.Contains(r) && (ceiling is not { } c || r.W <= c.w || r.H <= c.h))
+         .Where(r => !primary.Contains(r) && (ceiling is not { } c || r.W <= c.w && r.H <= c.h))
          .Concat(primary)
          .Distinct().ToList();
       // The native size is always offered.

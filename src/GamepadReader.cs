@@ -76,6 +76,7 @@ internal sealed class GamepadReader : IDisposable
                 // FileShare.ReadWrite lets the open succeed while other programs hold the device.
                 using var stream = new FileStream(device, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 var frame = new byte[8];
+                var axes = new short[256];
                 // Each joystick event is 8 bytes. A short read, such as after unplugging, ends
                 // this loop.
                 while (!stop && stream.Read(frame, 0, 8) == 8)
@@ -101,9 +102,10 @@ internal sealed class GamepadReader : IDisposable
                     }
                     else if (type == 0x02)
                     {
-                        // left stick and D-pad axes: negative is up / left
-                        if (number is 0x01 or 0x07) { state = state with { Up = value < -StickThreshold, Down = value > StickThreshold }; }
-                        if (number is 0x00 or 0x06) { state = state with { Left = value < -StickThreshold, Right = value > StickThreshold }; }
+                        // left stick and D-pad axes: negative is up / left; either one held holds the direction
+                        axes[number] = value;
+                        if (number is 0x01 or 0x07) { state = state with { Up = Math.Min(axes[1], axes[7]) < -StickThreshold, Down = Math.Max(axes[1], axes[7]) > StickThreshold }; }
+                        if (number is 0x00 or 0x06) { state = state with { Left = Math.Min(axes[0], axes[6]) < -StickThreshold, Right = Math.Max(axes[0], axes[6]) > StickThreshold }; }
                     }
                     linuxState = state;
                 }

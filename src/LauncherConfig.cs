@@ -97,7 +97,7 @@ public class LauncherConfig
         }
         // A folder the launcher may not write to, such as one mounted read-only: the fallback then lets the
         // settings be remembered at all.
-        catch (UnauthorizedAccessException) when (destination != Fallback(exeDir))
+        catch (Exception error) when (error is UnauthorizedAccessException or IOException && destination != Fallback(exeDir))
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Fallback(exeDir))!);
             Write(Fallback(exeDir), JsonSerializer.Serialize(this, options));

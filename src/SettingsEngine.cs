@@ -357,7 +357,7 @@ internal sealed class SettingsEngine
         .Select(n => Path.Combine(root, "GearGame", "Content", "Interface", n)).ToArray();
 
     private string[] AllowedTargets(string kind) => kind == "Graphics"
-        ? [.. new[] { graphicsPath }, .. EngineFiles(), .. CameraFiles(), .. LaunchFiles(), .. PawnFiles(), .. MenuFiles(), .. FontFiles(), audioExecPath]
+        ? [.. new[] { graphicsPath }, .. EngineFiles(), .. CameraFiles(), .. LaunchFiles(), .. PawnFiles(), .. MenuFiles(), .. FontFiles(), audioExecPath, Path.Combine(binariesDir, "Gears3_Audio.txt")]
         : [.. new[] { graphicsPath, keybindsPath }, .. ControlFiles()];
 
     // ---------------- Transactions ----------------
@@ -543,6 +543,8 @@ internal sealed class SettingsEngine
         using var mutex = new FileStream(Path.Combine(txRoot, "apply.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         foreach (var tx in incomplete)
         {
+            // Read again under the lock: an apply that committed since the first read is left alone.
+            if (Str(ReadJsonObject(ManifestPath(Str(tx, "Id"))), "Status") != "applying") continue;
             var allowed = AllowedTargets(Str(tx, "Kind"));
             foreach (var entry in tx["Entries"].AsArray().Cast<JsonObject>())
             {
@@ -585,7 +587,7 @@ internal sealed class SettingsEngine
         var managed = MultipatchInstaller.Managed(root);
         var (primaryFont, variantFont) = SubtitleFonts.Sources(Language(settings), Str(settings, "SubtitleSize").ToLowerInvariant(), On(settings, "ForceWarfareFonts"));
         var fontWrites = managed ? MultipatchInstaller.FontWrites(root, primaryFont, variantFont) : [];
-        var targets = new[] { graphicsPath }.Concat(engineFiles).Concat(cameraFiles).Concat(launchFiles).Concat(pawnFiles).Concat(menuFiles).Concat(fontWrites.Select(w => w.Item1)).Append(audioExecPath);
+        var targets = new[] { graphicsPath }.Concat(engineFiles).Concat(cameraFiles).Concat(launchFiles).Concat(pawnFiles).Concat(menuFiles).Concat(fontWrites.Select(w => w.Item1)).Append(audioExecPath).Append(Path.Combine(binariesDir, "Gears3_Audio.txt"));
         var tx = Transact("Graphics", targets, () =>
         {
             MultipatchInstaller.WriteFonts(root, fontWrites);
@@ -789,7 +791,7 @@ internal sealed class SettingsEngine
             { if (actual is null) { if (mine) { isApplied = false; fileOk = false; Expect(file, key, null, expected); } } else if (!Same(actual, expected)) { isApplied = false; fileOk = false; Expect(file, key, actual, expected); } }
             var rxMatch = Regex.Match(text, @"(?m)^ResX=(\d+)");
             var ryMatch = Regex.Match(text, @"(?m)^ResY=(\d+)");
-            Check("Resolution", rxMatch.Success && ryMatch.Success ? rxMatch.Groups[1].Value + "x" + ryMatch.Groups[1].Value : "", rx + "x" + ry);
+            Check("Resolution", rxMatch.Success && ryMatch.Success ? rxMatch.Groups[1].Value + "x" + ryMatch.Groups[1].Value : null, rx + "x" + ry);
             Check("Fullscreen", GetIniValue(text, "SystemSettings", "Fullscreen"), Bool(On(s, "Fullscreen")));
             Check("UseVsync", GetIniValue(text, "SystemSettings", "UseVsync"), Bool(On(s, "VSync")));
             Check("MaxSmoothedFrameRate", GetIniValue(text, "Engine.Engine", "MaxSmoothedFrameRate"), Num(s, "FpsLimit") > 0 ? Num(s, "FpsLimit").ToString(CultureInfo.InvariantCulture) : "300");

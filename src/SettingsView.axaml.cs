@@ -289,7 +289,7 @@ public partial class SettingsView : UserControl
         catch (Exception error)
         {
             LauncherDiagnostics.Error("Save backup failed", error);
-            BackupStatusText.Text = L.T("An error occurred. See Diagnostics.");
+            BackupStatusText.Text = error is UserActionException ? L.T(error.Message) : L.T("An error occurred. See Diagnostics.");
         }
     }
 

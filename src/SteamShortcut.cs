@@ -317,9 +317,9 @@ internal static class SteamShortcut
         return body.ToArray();
     }
 
-    /// <summary>True when the entry contains the given name as a whole string.</summary>
+    /// <summary>True when the entry contains the given name as a whole string: a value starts after its key's terminator.</summary>
     private static bool Mentions(byte[] body, string name)
-        => body.AsSpan().IndexOf(Encoding.UTF8.GetBytes(name + "\0")) >= 0;
+        => body.AsSpan().IndexOf(Encoding.UTF8.GetBytes("\0" + name + "\0")) >= 0;
 
     private static string ReadCString(byte[] data, ref int at)
     {

@@ -22,7 +22,7 @@ internal sealed record SystemInfo(string OsName, string OsVersion, string Cpu, i
         var ram = Safe(() => GC.GetGCMemoryInfo().TotalAvailableMemoryBytes, 0L); // memory available to the runtime
         return new SystemInfo(os, version, Safe(CpuName, ""), Environment.ProcessorCount, ram,
                               main?.Name, main?.Vendor, main?.MemoryMb ?? 0, main?.Driver,
-                              gpus.Length > 1 ? string.Join("; ", gpus.Where(g => g != main).Select(g => g.Name)) : null);
+                              gpus.Length > 1 ? string.Join("; ", gpus.Where(g => !ReferenceEquals(g, main)).Select(g => g.Name)) : null);
     }
 
     private static (string Os, string Version) OperatingSystemName()
@@ -116,9 +116,10 @@ internal sealed record SystemInfo(string OsName, string OsVersion, string Cpu, i
             foreach (var a in arguments) info.ArgumentList.Add(a);
             using var p = Process.Start(info);
             if (p is null) return "";
-            // Stdout is drained asynchronously before waiting, so a child that fills the pipe
-            // buffer cannot block and turn into a false timeout.
+            // Stdout and stderr are drained asynchronously before waiting, so a child that fills
+            // either pipe buffer cannot block and turn into a false timeout.
             var output = p.StandardOutput.ReadToEndAsync();
+            _ = p.StandardError.ReadToEndAsync();
             // After 4000 ms the child is killed and treated as giving no output. Kill can throw if
             // the process has already exited.
             if (!p.WaitForExit(4000)) { try { p.Kill(); } catch (InvalidOperationException) { } return ""; }

@@ -31,7 +31,14 @@ public class SettingsTests
     public async Task ApplyingDisplaySettingsWritesTheGameFiles()
     {
         string game = Standin.InstalledGame();
-        var view = Section(Ui.Window(game), "display");
+        var window = Ui.Window(game);
+        // On a 1920x1080 panel, a size larger in either dimension is not offered.
+        SettingsEngine.Screens = () => [(0, 0, 1920, 1080, true)];
+        var view = Section(window, "display");
+        var sizes = (string[])Ui.Named<ComboBox>(view, "ResolutionBox").ItemsSource!;
+        Assert.Contains("1920x1080", sizes);
+        Assert.DoesNotContain("1920x1200", sizes);
+        Assert.DoesNotContain("2560x1080", sizes);
         Ui.Named<ComboBox>(view, "FpsBox").Text = "60";
         Ui.Named<CheckBox>(view, "VsyncCheck").IsChecked = true;
         // The run shake and Horde switches sit on General but go through the same Apply.
@@ -103,6 +110,9 @@ public class SettingsTests
     public async Task ApplyingGraphicsWritesTheEngineSettingsAndClearsTheChangeMark()
     {
         string game = Standin.InstalledGame();
+        // An engine file without ResX and ResY lines is left without them, and still verifies.
+        Directory.CreateDirectory(Path.Combine(game, "Engine", "Config"));
+        File.WriteAllText(Path.Combine(game, "Engine", "Config", "BaseEngine.ini"), "[Engine.Engine]\r\nLanguage=INT\r\n");
         var view = Section(Ui.Window(game), "graphics");
         var shadows = Ui.Find<TextBlock>(view, label => label.Text == "Shadows");
         Ui.Named<ComboBox>(view, "ShadowQualityBox").SelectedIndex = 0;
@@ -324,6 +334,16 @@ public class SettingsTests
         Assert.True(MultipatchInstaller.UsesGamepad(game));
         Assert.True(Ui.Named<Border>(view, "GamepadCard").IsVisible);
         Assert.IsType<GamepadDiagram>(Ui.Named<ContentControl>(view, "DiagramHost").Content);
+
+        // A failed switch whose stored choice cannot be read either leaves the box working.
+        var input = Ui.Named<ComboBox>(view, "InputBox");
+        string script = NetworkMode.ScriptPath(game);
+        File.Move(script, script + ".away");
+        input.SelectedIndex = 0;
+        await Ui.Until(() => input.IsEnabled);
+        File.Move(script + ".away", script);
+        input.SelectedIndex = 1;
+        await Ui.Until(() => Ui.Named<TextBlock>(view, "StatusText").Text == "Saved. It applies the next time the game starts.");
     }
 
     [AvaloniaFact]
