@@ -131,7 +131,7 @@ internal sealed class FeaturesPage : UserControl
 
     private static Control Group(string title, string icon, string[] points)
     {
-        PathIcon i = new()
+        PathIcon symbol = new()
         {
             Width = 20,
             Height = 20,
@@ -139,7 +139,7 @@ internal sealed class FeaturesPage : UserControl
             Data = StreamGeometry.Parse(icon),
         };
 
-        Border badge = InfoUi.Accented(i, "AccentBrush");
+        Border badge = InfoUi.Accented(symbol, "AccentBrush");
         // A radius of 21, half of 42, makes the badge a circle.
         badge.Width = badge.Height = 42;
         badge.CornerRadius = new CornerRadius(21);

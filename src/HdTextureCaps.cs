@@ -6,7 +6,7 @@ internal static class HdTextureCaps
 {
     private const int RaisedSize = 4096;
 
-    private static readonly Dictionary<string, (int SizeMB, int LOD)> Stock = new(StringComparer.Ordinal)
+    private static readonly Dictionary<string, (int MaxLODSize, int LOD)> Stock = new(StringComparer.Ordinal)
     {
         ["World"] = (1024, 0), ["WorldNormalMap"] = (1024, 0), ["WorldSpecular"] = (512, 1),
         ["Character"] = (1024, 0), ["CharacterNormalMap"] = (1024, 0), ["CharacterSpecular"] = (512, 0),
@@ -33,11 +33,11 @@ internal static class HdTextureCaps
         var world = phase1 && PhaseInstalled(game, 2);
         // World groups need both phases, since world is only true together with phase1.
         bool Safe(string group) => group.StartsWith("World", StringComparison.Ordinal) ? world : phase1;
-        var baseEngine = Path.Combine(game, "GearGame", "Config");
+        var configDir = Path.Combine(game, "GearGame", "Config");
         var targets = new (string Path, bool FromBaseEngineStock)[]
         {
-            (Path.Combine(baseEngine, "GearEngine.ini"), false),
-            (Path.Combine(baseEngine, "DefaultEngine.ini"), false),
+            (Path.Combine(configDir, "GearEngine.ini"), false),
+            (Path.Combine(configDir, "DefaultEngine.ini"), false),
             (Path.Combine(game, "Engine", "Config", "BaseEngine.ini"), true),
             (Path.Combine(documentsRoot, "My Games", "Gears of War 3", "GearGame", "Config", "GearEngine.ini"), false),
         };
@@ -72,7 +72,7 @@ internal static class HdTextureCaps
                 // Served: 1024 with stock 1024 becomes 4096, and 2048 stays 2048. Not served:
                 // reset to stock, e.g. 512 for WorldSpecular.
                 pieces[i] = Regex.Replace(pieces[i], @"MaxLODSize=(\d+)", m => "MaxLODSize=" +
-                    (safe ? int.Parse(m.Groups[1].Value) <= stock.SizeMB ? RaisedSize : int.Parse(m.Groups[1].Value) : stock.SizeMB));
+                    (safe ? int.Parse(m.Groups[1].Value) <= stock.MaxLODSize ? RaisedSize : int.Parse(m.Groups[1].Value) : stock.MaxLODSize));
             }
             var rewritten = string.Concat(pieces);
             // Unchanged files are not rewritten, so their timestamps and attributes stay.

@@ -177,17 +177,17 @@ internal static class L
 
     internal static void Initialize(string configured)
     {
-        string systemTongue = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+        string systemLanguage = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
         // The invariant culture reports "iv"; then LC_ALL or LANG decides, so "de_DE.UTF-8" gives
         // "de".
-        if (systemTongue == "iv")
+        if (systemLanguage == "iv")
         {
-            string posix = Environment.GetEnvironmentVariable("LC_ALL") is { Length: > 0 } postureLocale
-                ? postureLocale
+            string posix = Environment.GetEnvironmentVariable("LC_ALL") is { Length: > 0 } lcAll
+                ? lcAll
                 : Environment.GetEnvironmentVariable("LANG") ?? "en";
-            systemTongue = posix.Split(['_', '.'])[0];
+            systemLanguage = posix.Split(['_', '.'])[0];
         }
-        string code = string.IsNullOrWhiteSpace(configured) ? systemTongue : configured;
+        string code = string.IsNullOrWhiteSpace(configured) ? systemLanguage : configured;
         // An unknown code, from settings or system, falls back to English.
         Current = Languages.Any(l => l.Code == code) ? code : "en";
     }

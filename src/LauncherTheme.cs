@@ -145,11 +145,11 @@ internal static class LauncherTheme
         var accentDim = dark ? Surface(0.38, 0.165) : option.Accent;
         var disabledBorder = dark ? Surface(0.5, 0.24) : Shade(0.14);
         // Also the base colour for the home fade and scrim gradients.
-        var inkBrush = dark ? Surface(0.1, 0.04) : Surface(0.12, 0.965);
+        var ink = dark ? Surface(0.1, 0.04) : Surface(0.12, 0.965);
 
         foreach (var (key, color) in new[]
         {
-            ("InkBrush", inkBrush),
+            ("InkBrush", ink),
             ("SidebarBrush", dark ? Surface(0.12, 0.063) : Surface(0.14, 0.925)),
             ("PanelBrush", dark ? Surface(0.11, 0.088) : Colors.White),
             ("FieldBrush", fieldBack),
@@ -205,13 +205,13 @@ internal static class LauncherTheme
 
         // The home picture fades into the ink surface.
         resources["HomeFadeBrush"] = Gradient(
-            (Color.FromArgb(0, inkBrush.R, inkBrush.G, inkBrush.B), 0),
-            (inkBrush, 1));
+            (Color.FromArgb(0, ink.R, ink.G, ink.B), 0),
+            (ink, 1));
         // Alpha 235/255 is about 92% opacity at 40% of the height.
         resources["HomeScrimBrush"] = Gradient(
-            (Color.FromArgb(0, inkBrush.R, inkBrush.G, inkBrush.B), 0),
-            (Color.FromArgb(235, inkBrush.R, inkBrush.G, inkBrush.B), 0.4),
-            (inkBrush, 1));
+            (Color.FromArgb(0, ink.R, ink.G, ink.B), 0),
+            (Color.FromArgb(235, ink.R, ink.G, ink.B), 0.4),
+            (ink, 1));
 
         // Raised after every resource is set, so handlers see the new Current, Mode and brushes.
         Changed?.Invoke();

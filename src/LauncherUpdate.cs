@@ -251,7 +251,7 @@ internal static class LauncherUpdate
             // match this path and keeps GetRelativePath results free of a leading separator.
             var incomingFolder = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
             static string BackupName(string target) => target + ".old";
-            var mine = BackupName(oldLauncher);
+            var backup = BackupName(oldLauncher);
             if (File.Exists(oldLauncher))
             {
                 // Until the old process has really let go of its file, the rename fails. Attempts
@@ -261,7 +261,7 @@ internal static class LauncherUpdate
                 {
                     try
                     {
-                        File.Move(oldLauncher, mine, true);
+                        File.Move(oldLauncher, backup, true);
                         break;
                     }
                     catch (Exception e) when ((e is IOException or UnauthorizedAccessException)
@@ -284,7 +284,7 @@ internal static class LauncherUpdate
             {
                 // If the copy fails, the renamed original is put back so the old folder still
                 // holds a runnable launcher before the error is rethrown.
-                if (File.Exists(mine)) File.Move(mine, oldLauncher, true);
+                if (File.Exists(backup)) File.Move(backup, oldLauncher, true);
                 throw;
             }
 

@@ -394,19 +394,19 @@ internal static class MultipatchInstaller
         {
             string relative = Path.GetRelativePath(patched, file);
             if (Skip(relative)) continue;
-            string clean0 = Path.Combine(clean, relative);
-            bool known = File.Exists(clean0);
+            string cleanFile = Path.Combine(clean, relative);
+            bool known = File.Exists(cleanFile);
             var info = new FileInfo(file);
             // Files unchanged from the clean tree are left out. The length test spares hashing
             // most files that differ.
-            if (known && new FileInfo(clean0).Length == info.Length && Hash(clean0) == Hash(file)) continue;
+            if (known && new FileInfo(cleanFile).Length == info.Length && Hash(cleanFile) == Hash(file)) continue;
             byte[] after = File.ReadAllBytes(file);
             string afterHash = Convert.ToHexString(SHA256.HashData(after));
             // Only known, non-flexible files get a delta, and only when it packs smaller than the
             // whole file.
             if (known && !IsFlexible(relative))
             {
-                byte[] before = File.ReadAllBytes(clean0);
+                byte[] before = File.ReadAllBytes(cleanFile);
                 byte[] delta = BuildDelta(before, after);
                 if (Packed(delta) < Packed(after))
                 {
@@ -421,7 +421,7 @@ internal static class MultipatchInstaller
             Blob(name, after);
             // A whole-file entry still records the clean hash when the file existed, so Install
             // backs it up and Restore returns it.
-            entries.Add(new Entry(relative.Replace('/', '\\'), known ? Hash(clean0) : null, afterHash, name, false));
+            entries.Add(new Entry(relative.Replace('/', '\\'), known ? Hash(cleanFile) : null, afterHash, name, false));
         }
 
         if (fonts is not null)
@@ -986,9 +986,9 @@ internal static class MultipatchInstaller
     /// <summary>Writes the primary display's resolution through Multipatch's own writer.</summary>
     private static void ApplyDisplay(string game, Action<string> log)
     {
-        var primary = SettingsEngine.Screens?.Invoke()?.FirstOrDefault(s => s.Item5);
+        var primary = SettingsEngine.Screens?.Invoke()?.FirstOrDefault(s => s.Primary);
         // Skips when no primary screen is reported or its width is not positive.
-        if (primary is not { } screen || screen.Item3 <= screen.Item1) return;
+        if (primary is not { } screen || screen.Right <= screen.Left) return;
         var (left, top, right, bottom, _) = screen;
         // Example: bounds 0,0 to 2560,1440 give "2560x1440".
         string resolution = $"{right - left}x{bottom - top}";

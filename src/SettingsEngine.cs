@@ -274,10 +274,10 @@ internal sealed class SettingsEngine
         double master = Num(s, "MasterVolume") / 100.0;
         foreach (var (setting, groups) in VolumeGroups)
         {
-            var strand = Num(s, setting);
-            if (strand == 100 && master == 1.0) continue;
+            var volume = Num(s, setting);
+            if (volume == 100 && master == 1.0) continue;
             foreach (var (sndClass, ratio) in groups)
-                commands.Append(CultureInfo.InvariantCulture, $"ModifySoundClass {sndClass} Vol={ratio * strand / 100.0 * master:0.###}\r\n");
+                commands.Append(CultureInfo.InvariantCulture, $"ModifySoundClass {sndClass} Vol={ratio * volume / 100.0 * master:0.###}\r\n");
         }
         return commands.ToString();
     }
@@ -587,7 +587,7 @@ internal sealed class SettingsEngine
         var managed = MultipatchInstaller.Managed(root);
         var (primaryFont, variantFont) = SubtitleFonts.Sources(Language(settings), Str(settings, "SubtitleSize").ToLowerInvariant(), On(settings, "ForceWarfareFonts"));
         var fontWrites = managed ? MultipatchInstaller.FontWrites(root, primaryFont, variantFont) : [];
-        var targets = new[] { graphicsPath }.Concat(engineFiles).Concat(cameraFiles).Concat(launchFiles).Concat(pawnFiles).Concat(menuFiles).Concat(fontWrites.Select(w => w.Item1)).Append(audioExecPath).Append(Path.Combine(binariesDir, "Gears3_Audio.txt"));
+        var targets = new[] { graphicsPath }.Concat(engineFiles).Concat(cameraFiles).Concat(launchFiles).Concat(pawnFiles).Concat(menuFiles).Concat(fontWrites.Select(w => w.target)).Append(audioExecPath).Append(Path.Combine(binariesDir, "Gears3_Audio.txt"));
         var tx = Transact("Graphics", targets, () =>
         {
             MultipatchInstaller.WriteFonts(root, fontWrites);
@@ -636,7 +636,7 @@ internal sealed class SettingsEngine
             if (File.Exists(legacy)) File.Delete(legacy); // superseded by Binaries/Gears3_Audio.txt
             // Aspect above 2.0 gives 0.68, above 1.8 gives 0.85, and anything narrower gives 1.00.
             // For example, 1920x1080 at 1.78 gives 1.00.
-            var weaponShake = aspect > 2.0 ? "0.68f" : aspect > 1.8 ? "0.85f" : "1.00f";
+            var weaponIconScale = aspect > 2.0 ? "0.68f" : aspect > 1.8 ? "0.85f" : "1.00f";
             var fovText = fov.ToString(CultureInfo.InvariantCulture);
             foreach (var path in cameraFiles)
             {
@@ -646,7 +646,7 @@ internal sealed class SettingsEngine
                 // gameplay camera section is set, and the key is added if missing.
                 updated = On(settings, "FovAllModes") ? ReplaceLine(updated, @"(?m)^FOVAngle=[^\r\n]*", "FOVAngle=" + fovText)
                     : SetIniValue(updated, "GearGame.GameplayCam_Default", "FOVAngle", fovText);
-                WriteIfChanged(path, before, ReplaceLine(updated, @"(?m)^WeaponIconScale=[^\r\n]*", "WeaponIconScale=" + weaponShake));
+                WriteIfChanged(path, before, ReplaceLine(updated, @"(?m)^WeaponIconScale=[^\r\n]*", "WeaponIconScale=" + weaponIconScale));
             }
             // EffectiveState checks for these same pieces. A change here must be made there too.
             var startArgs = (On(settings, "Fullscreen") ? "-FULLSCREEN" : "-WINDOWED") + " " + (On(settings, "VSync") ? "-VSYNC" : "-NOVSYNC") + $" -ResX={rx} -ResY={ry} -language={Language(settings)}" + (audioExec.Length > 0 ? " -exec=Gears3_Audio.txt" : "");
@@ -785,10 +785,10 @@ internal sealed class SettingsEngine
         foreach (var file in EngineFiles())
         {
             var text = File.ReadAllText(file);
-            var mine = SamePath(file, docEngine);
+            var readFirst = SamePath(file, docEngine);
             var fileOk = true;
             void Check(string key, string actual, string expected)
-            { if (actual is null) { if (mine) { isApplied = false; fileOk = false; Expect(file, key, null, expected); } } else if (!Same(actual, expected)) { isApplied = false; fileOk = false; Expect(file, key, actual, expected); } }
+            { if (actual is null) { if (readFirst) { isApplied = false; fileOk = false; Expect(file, key, null, expected); } } else if (!Same(actual, expected)) { isApplied = false; fileOk = false; Expect(file, key, actual, expected); } }
             var rxMatch = Regex.Match(text, @"(?m)^ResX=(\d+)");
             var ryMatch = Regex.Match(text, @"(?m)^ResY=(\d+)");
             Check("Resolution", rxMatch.Success && ryMatch.Success ? rxMatch.Groups[1].Value + "x" + ryMatch.Groups[1].Value : null, rx + "x" + ry);
@@ -822,7 +822,7 @@ internal sealed class SettingsEngine
             foreach (var (key, hddValue, ssdValue) in StreamingRows)
             {
                 var actual = GetIniValue(text, "TextureStreaming", key);
-                if (actual is not null || mine)
+                if (actual is not null || readFirst)
                     if (!Same(actual, hdd ? hddValue : ssdValue)) { isApplied = false; Expect(file, key, actual, hdd ? hddValue : ssdValue); }
             }
             foreach (var (toggle, keys) in Effects)
@@ -842,8 +842,8 @@ internal sealed class SettingsEngine
                 var actual = Regex.Match(match.Value, @"LODBias=(-?\d+)").Groups[1].Value;
                 if (actual != lod) { isApplied = false; fileOk = false; Expect(file, match.Value.Split('=')[0] + " LODBias", actual, lod); }
             }
-            // The "mine" file must contain at least one texture group line with an LODBias.
-            if (mine && textureGroups.Count == 0) { isApplied = false; fileOk = false; Expect(file, "TEXTUREGROUP LODBias", null, lod); }
+            // The file the game reads first must contain at least one texture group line with an LODBias.
+            if (readFirst && textureGroups.Count == 0) { isApplied = false; fileOk = false; Expect(file, "TEXTUREGROUP LODBias", null, lod); }
             foreach (Match match in Regex.Matches(text, @"(?m)^(Language(?:Ext)?)=([a-zA-Z]{3})\r?$"))
                 if (!Same(match.Groups[2].Value, Language(s))) { isApplied = false; fileOk = false; Expect(file, match.Groups[1].Value, match.Groups[2].Value, Language(s)); }
             if (subtitleFont is not null && !Same(Path.GetFileName(file), "BaseEngine.ini"))
