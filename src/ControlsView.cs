@@ -258,7 +258,7 @@ public partial class ControlsView : UserControl
         var row = capturing;
         capturing = null;
         CaptureOverlay.IsVisible = false;
-        (BindingsList.ContainerFromIndex(Math.Max(0, BindingsList.SelectedIndex)) ?? (Control)BindingsList).Focus(NavigationMethod.Directional);
+        (BindingsList.ContainerFromIndex(Math.Max(0, BindingsList.SelectedIndex)) ?? BindingsList).Focus(NavigationMethod.Directional);
         if (row is null || key is null) return;
         // Supported and reserved names match exactly. The duplicate check below ignores case.
         if (!supportedKeys.Contains(key, StringComparer.Ordinal)) { StatusText.Text = L.T("That key name is not supported by the Multipatch editor."); return; }

@@ -67,7 +67,7 @@ internal sealed class GamepadReader : IDisposable
             {
                 // Uses whichever js* device GetFiles lists first.
                 var device = Directory.Exists("/dev/input")
-                    ? Array.Find(Directory.GetFiles("/dev/input", "js*"), _ => true)
+                    ? Directory.GetFiles("/dev/input", "js*").FirstOrDefault()
                     : null;
                 // With no device, look again every 3 s so a controller plugged in later is picked
                 // up.

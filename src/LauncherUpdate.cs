@@ -62,7 +62,7 @@ internal static class LauncherUpdate
             Find(node, asset),
             Find(node, "SHA256SUMS.txt"),
             asset,
-            Find(node, "multipatch.jcpatch"),
+            Find(node, MultipatchInstaller.PatchsetName),
             Find(node, "multipatch.jcpatch.sha256"));
     }
 
@@ -189,7 +189,7 @@ internal static class LauncherUpdate
             if (!actualSum.Equals(expectedSum, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("The downloaded patch data failed its SHA-256 check.");
             await File.WriteAllBytesAsync(
-                Path.Combine(incoming, "multipatch.jcpatch"), patch);
+                Path.Combine(incoming, MultipatchInstaller.PatchsetName), patch);
         }
 
         if (!OperatingSystem.IsWindows())

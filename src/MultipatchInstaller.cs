@@ -675,11 +675,10 @@ internal static class MultipatchInstaller
         string temporary = script + TempTag + Guid.NewGuid().ToString("N");
         try { File.WriteAllBytes(temporary, content); ReplaceFile(temporary, script); }
         finally { if (File.Exists(temporary)) File.Delete(temporary); }
-        // roots[0] is the documents root; the rest are joined beneath it to give My Games\Gears of
-        // War 3\GearGame\Config\GearInput.ini.
-        string?[] roots = [GameRunner.DocumentsRoot(MultipatchBridge.Config), "My Games", "Gears of War 3", "GearGame", "Config", "GearInput.ini"];
+        // The third file is My Games\Gears of War 3\GearGame\Config\GearInput.ini under the
+        // documents root.
         string shipped = Path.Combine(game, "GearGame", "Config", "GearInput.ini");
-        foreach (string ini in new[] { shipped, Path.Combine(game, "GearGame", "Config", "DefaultInput.ini"), Path.Combine(roots[0]!, Path.Combine(roots[1..]!)) })
+        foreach (string ini in new[] { shipped, Path.Combine(game, "GearGame", "Config", "DefaultInput.ini"), Path.Combine(GameRunner.DocumentsRoot(MultipatchBridge.Config), "My Games", "Gears of War 3", "GearGame", "Config", "GearInput.ini") })
         {
             if (!File.Exists(ini)) continue;
             string text = File.ReadAllText(ini);
@@ -763,8 +762,8 @@ internal static class MultipatchInstaller
         using (zip)
         foreach ((string file, string? source) in new (string, string?)[]
         {
-            ("WarfareFonts.upk", normal),           // normal-size subtitles
-            ("WarfareFonts2x.upk", large),
+            (SubtitleFonts.NormalFile, normal),           // normal-size subtitles
+            (SubtitleFonts.BigFile, large),
         })
         {
             if (source is null) continue;
@@ -1009,7 +1008,7 @@ internal static class MultipatchInstaller
         // the two listed side files, where present, are copied; otherwise the whole source folder
         // is copied except the patch set.
         var sourceFiles = string.IsNullOrEmpty(typeof(MultipatchInstaller).Assembly.Location)
-            ? new[] { Environment.ProcessPath!, Path.Combine(launcherSource, "GoW3Jacinto_Launcher.json"), Path.Combine(launcherSource, "languages.csv") }.Where(File.Exists)
+            ? new[] { Environment.ProcessPath!, Path.Combine(launcherSource, "GoW3Jacinto_Launcher.json"), Path.Combine(launcherSource, L.ExternalFile) }.Where(File.Exists)
             : Directory.EnumerateFiles(launcherSource, "*", SearchOption.AllDirectories).Where(f => Path.GetFileName(f) != PatchsetName);
         foreach (string source in sourceFiles)
         {
@@ -1211,8 +1210,8 @@ internal static class MultipatchInstaller
         string? shortcut = identity["Shortcut"]?.GetValue<string>();
         if (!string.IsNullOrEmpty(shortcut) && File.Exists(shortcut)) File.Delete(shortcut);
         Dxvk.Remove(game);
-        string overlayLog = Path.Combine(game, "Binaries", "Gears3_Audio.txt");
-        if (File.Exists(overlayLog)) File.Delete(overlayLog);
+        string audioCommands = Path.Combine(game, "Binaries", "Gears3_Audio.txt");
+        if (File.Exists(audioCommands)) File.Delete(audioCommands);
         string own = GameRunner.GameExecutable(game, false);
         if (File.Exists(own)) File.Delete(own);
 
@@ -1291,7 +1290,7 @@ internal static class MultipatchInstaller
                 // Also accepted: the stock HUD (Before), and the Chinese 2x font blob for
                 // WarfareFonts2x.upk.
                 string? alternate = entry.Path.Equals(HudPath, StringComparison.OrdinalIgnoreCase) ? entry.Before
-                    : Path.GetFileName(target).Equals("WarfareFonts2x.upk", StringComparison.OrdinalIgnoreCase)
+                    : Path.GetFileName(target).Equals(SubtitleFonts.BigFile, StringComparison.OrdinalIgnoreCase)
                         ? BlobHash(zip, "extra/WarfareFonts2x_cn.upk") : null;
                 // A gamepad HUD is checked by copying the GUID back from the saved original; a
                 // result that matches Before counts as intact.

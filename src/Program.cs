@@ -14,7 +14,7 @@ internal static class Program
     {
         // Handled before the crash handler and telemetry are set up, so this mode runs without
         // either of them.
-        if (args.Length == 2 && args[0] == "--crash-report")
+        if (args.Length == 2 && args[0] == CrashScreen.Arg)
             return CrashScreen.Show(args[1]);
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>
         {

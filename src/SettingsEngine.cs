@@ -353,7 +353,7 @@ internal sealed class SettingsEngine
     /// Both font packages are always listed, whether or not they exist, so font writes stay inside
     /// the rollback scope.
     /// </summary>
-    private string[] FontFiles() => new[] { "WarfareFonts.upk", "WarfareFonts2x.upk" }
+    private string[] FontFiles() => new[] { SubtitleFonts.NormalFile, SubtitleFonts.BigFile }
         .Select(n => Path.Combine(root, "GearGame", "Content", "Interface", n)).ToArray();
 
     private string[] AllowedTargets(string kind) => kind == "Graphics"
@@ -687,11 +687,9 @@ internal sealed class SettingsEngine
 
     private static string ApplyEngine(string text, JsonObject s, int rx, int ry)
     {
-        string updated;
-        string lod;
         // ReplaceLine keys change only where they already exist. SetIniValue keys are added when
         // missing.
-        updated = ReplaceLine(text, @"(?m)^ResX=[^\r\n]*", "ResX=" + rx);
+        var updated = ReplaceLine(text, @"(?m)^ResX=[^\r\n]*", "ResX=" + rx);
         updated = ReplaceLine(updated, @"(?m)^ResY=[^\r\n]*", "ResY=" + ry);
         double aspect = (double)rx / ry;
         updated = ReplaceLine(updated, @"(?m)^AspectRatioAxisConstraint=[^\r\n]*",
@@ -728,7 +726,7 @@ internal sealed class SettingsEngine
         updated = SetIniValue(updated, "SystemSettings", "MaxWholeSceneDominantShadowResolution", shadow[2]);
         updated = SetIniValue(updated, "SystemSettings", "ShadowFilterQualityBias", shadow[3]);
         updated = SetIniValue(updated, "SystemSettings", "bAllowWholeSceneDominantShadows", shadow[4]);
-        lod = TextureLod(s);
+        var lod = TextureLod(s);
         // Only existing group lines that contain an LODBias are changed. No line is added.
         foreach (var group in TextureGroups)
             updated = Regex.Replace(updated, @"(?m)^(TEXTUREGROUP_" + group + @"=\([^\r\n]*LODBias=)-?\d+([^\r\n]*\))", m => m.Groups[1].Value + lod + m.Groups[2].Value);
@@ -849,7 +847,7 @@ internal sealed class SettingsEngine
             if (subtitleFont is not null && !Same(Path.GetFileName(file), "BaseEngine.ini"))
             {
                 var fontMatch = Regex.Match(text, @"(?m)^SubtitleFontName=([^\r\n]*)");
-                if (fontMatch is not null && fontMatch.Success && !Same(fontMatch.Groups[1].Value, subtitleFont))
+                if (fontMatch.Success && !Same(fontMatch.Groups[1].Value, subtitleFont))
                 { isApplied = false; fileOk = false; Expect(file, "SubtitleFontName", fontMatch.Groups[1].Value, subtitleFont); }
             }
             files.Add(new JsonObject { ["File"] = file, ["Matches"] = fileOk, ["TextureGroupsChecked"] = textureGroups.Count });
@@ -911,7 +909,7 @@ internal sealed class SettingsEngine
             var (primaryFont, variantFont) = SubtitleFonts.Sources(Language(s), Str(s, "SubtitleSize").ToLowerInvariant(), On(s, "ForceWarfareFonts"));
             var writes = MultipatchInstaller.FontWrites(root, primaryFont, variantFont);
             // Each entry that FontWrites returns is recorded as a problem and clears IsApplied.
-            for (var f = 0; f < writes.Length; f++) { var (path, _) = writes[f]; isApplied = false; Expect(path, "subtitle font", null, Str(s, "SubtitleSize")); }
+            foreach (var (path, _) in writes) { isApplied = false; Expect(path, "subtitle font", null, Str(s, "SubtitleSize")); }
         }
         return new JsonObject { ["IsApplied"] = isApplied, ["Files"] = files, ["Problems"] = problems };
     }
