@@ -197,10 +197,10 @@ public partial class GameSettingsView : UserControl
       var parsed = System.Text.RegularExpressions.Regex.Match(stored, @"^(\d{3,5})x(\d{3,5})$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
       if (parsed.Success)
       {
-         var saved = (int.Parse(parsed.Groups[1].Value, CultureInfo.InvariantCulture), int.Parse(parsed.Groups[2].Value, CultureInfo.InvariantCulture));
+         var saved = (w: int.Parse(parsed.Groups[1].Value, CultureInfo.InvariantCulture), h: int.Parse(parsed.Groups[2].Value, CultureInfo.InvariantCulture));
          // A saved size larger than the ceiling in either dimension is replaced by the native
          // size.
-         if (ceiling == null || saved.Item1 <= ceiling.Value.w && saved.Item2 <= ceiling.Value.h)
+         if (ceiling == null || saved.w <= ceiling.Value.w && saved.h <= ceiling.Value.h)
          {
             if (!options.Contains(saved)) options.Add(saved);
             stored = Mode(saved);
